@@ -4,7 +4,6 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices.JavaScript;
 using System.Runtime.Versioning;
 using System.Threading.Tasks;
-using System.Diagnostics;
 
 namespace Substantive.Blazor.JSInterop;
 
@@ -21,7 +20,6 @@ public partial class DomFileInjectorJSHost
   /// to skip the matching attribute.
   /// </summary>
   [JSImport("loadJavaScriptFile", ES6ModuleName)]
-  [DebuggerNonUserCode]
   [return: JSMarshalAs<JSType.Promise<JSType.Boolean>>]
   private static partial Task<bool> JS_LoadJavaScriptFileAsync(
     string scriptSrc,
@@ -41,11 +39,9 @@ public partial class DomFileInjectorJSHost
   /// promise surfacing as an exception.
   /// </summary>
   [JSImport("unloadJavaScriptFile", ES6ModuleName)]
-  [DebuggerNonUserCode]
   private static partial Task JS_UnloadJavaScriptFileAsync(string scriptSrc);
 
   [JSImport("unloadJavaScriptFileByTag", ES6ModuleName)]
-  [DebuggerNonUserCode]
   private static partial Task JS_UnloadJavaScriptFileByTagAsync(string tag);
 
   /// <summary>
@@ -53,7 +49,6 @@ public partial class DomFileInjectorJSHost
   /// result leaves it untracked and a later call will try again.
   /// </summary>
   [JSImport("loadCSSFile", ES6ModuleName)]
-  [DebuggerNonUserCode]
   [return: JSMarshalAs<JSType.Promise<JSType.Boolean>>]
   private static partial Task<bool> JS_LoadCSSFileAsync(
     string src,
@@ -66,11 +61,9 @@ public partial class DomFileInjectorJSHost
     [JSMarshalAs<JSType.String>] string tag = null);
 
   [JSImport("unloadCSSFile", ES6ModuleName)]
-  [DebuggerNonUserCode]
   private static partial Task JS_UnloadCSSFileAsync(string src);
 
   [JSImport("unloadCSSFileByTag", ES6ModuleName)]
-  [DebuggerNonUserCode]
   private static partial Task JS_UnloadCSSFileByTagAsync(string tag);
 
   /// <summary>
@@ -78,7 +71,6 @@ public partial class DomFileInjectorJSHost
   /// on the C# side.
   /// </summary>
   [JSImport("loadAssetFile", ES6ModuleName)]
-  [DebuggerNonUserCode]
   [return: JSMarshalAs<JSType.Promise<JSType.Boolean>>]
   private static partial Task<bool> JS_LoadAssetFileAsync(
     string src,
