@@ -641,9 +641,8 @@ public sealed class DomFileInjectorJSRuntime(
                src
                ).ConfigureAwait(false);
 
-            // Tags that point at this stylesheet are not removed here. Unload by tag cleans both
-            // the path and its tags.
             loadedCssFiles.Remove(src);
+            RemoveCssTagsForStylesheet(src);
             shouldDelay = delayAfterUnloadMilliseconds > 0;
          }
       }
