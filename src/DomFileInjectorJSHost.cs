@@ -217,13 +217,13 @@ public partial class DomFileInjectorJSHost : IDomFileInjector, IAsyncDisposable
         var shouldDelay = false;
         try
         {
-            // Only tags recorded here are unloaded; the browser side is asked by tag, while local
-            // tracking uses the source the tag last pointed at.
+            // Only tags recorded here are unloaded; the browser side and local tracking both use
+            // the source the tag last pointed at, since the browser only knows a source's first tag.
             if (loadedJavaScriptTags.TryGetValue(tag, out var scriptSrc))
             {
                 try
                 {
-                    var unloadTask = JS_UnloadJavaScriptFileByTagAsync(tag);
+                    var unloadTask = JS_UnloadJavaScriptFileAsync(scriptSrc);
                     var timeoutTask = Task.Delay(TimeSpan.FromSeconds(5), cancellationToken);
 
                     var completed = await Task.WhenAny(unloadTask, timeoutTask).ConfigureAwait(false);
@@ -369,7 +369,7 @@ public partial class DomFileInjectorJSHost : IDomFileInjector, IAsyncDisposable
         {
             if (loadedCssTags.TryGetValue(tag, out var src))
             {
-                await JS_UnloadCSSFileByTagAsync(tag).ConfigureAwait(false);
+                await JS_UnloadCSSFileAsync(src).ConfigureAwait(false);
                 loadedCssFiles.Remove(src);
                 RemoveCssTagsForStylesheet(src);
                 shouldDelay = delayAfterUnloadMilliseconds > 0;

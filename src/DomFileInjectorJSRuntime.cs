@@ -429,16 +429,16 @@ public sealed class DomFileInjectorJSRuntime(
       try
       {
          // The tag resolves to the path recorded at load time. The browser is then asked to unload
-         // by tag, but tracking is cleared by that path, which also drops any other tags that
-         // share it.
+         // that path, since it only knows the first tag of a source, and tracking is cleared by
+         // that path, which also drops any other tags that share it.
          if (loadedJavaScriptTags.TryGetValue(tag, out string? scriptSrc))
          {
             try
             {
                Task unloadTask = module.InvokeVoidAsync(
-                  "unloadJavaScriptFileByTag",
+                  "unloadJavaScriptFile",
                   cancellationToken,
-                  tag
+                  scriptSrc
                   ).AsTask();
 
                Task timeoutTask = Task.Delay(
@@ -697,11 +697,12 @@ public sealed class DomFileInjectorJSRuntime(
       {
          if (loadedCssTags.TryGetValue(tag, out string? src))
          {
-            // If this call throws, the path and its tags stay tracked.
+            // Unloaded by path, since the browser only knows the first tag of a stylesheet. If
+            // this call throws, the path and its tags stay tracked.
             await module.InvokeVoidAsync(
-               "unloadCSSFileByTag",
+               "unloadCSSFile",
                cancellationToken,
-               tag
+               src
                ).ConfigureAwait(false);
 
             loadedCssFiles.Remove(src);

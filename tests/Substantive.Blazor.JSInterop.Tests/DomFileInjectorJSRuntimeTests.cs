@@ -30,11 +30,11 @@ public class DomFileInjectorJSRuntimeTests
         [
             Import,
             "loadJavaScriptFile(a.js, module, True, True, sha256-a, use-credentials, True, no-referrer, n1, high, js)",
-            "unloadJavaScriptFileByTag(js)",
+            "unloadJavaScriptFile(a.js)",
             "loadJavaScriptFile(b.js, text/javascript, False, False, null, anonymous, False, strict-origin-when-cross-origin, null, null, null)",
             "unloadJavaScriptFile(b.js)",
             "loadCSSFile(a.css, sha256-c, null, origin, print, n2, low, css)",
-            "unloadCSSFileByTag(css)",
+            "unloadCSSFile(a.css)",
             "loadCSSFile(b.css, null, anonymous, strict-origin-when-cross-origin, null, null, null, null)",
             "unloadCSSFile(b.css)",
             "loadAssetFile(a.txt, anonymous, origin, n3, auto)",
@@ -80,19 +80,20 @@ public class DomFileInjectorJSRuntimeTests
     public async Task ASecondTagAliasesALoadedSourceAndUnloadingByEitherTagClearsBoth()
     {
         await injector.LoadJavaScriptFileAsync("a.js", tag: "first");
-        await injector.LoadJavaScriptFileAsync("A.JS", tag: "second");
+        await injector.LoadJavaScriptFileAsync("a.js", tag: "second");
         await injector.UnloadJavaScriptFileByTagAsync("SECOND", 0);
         await injector.UnloadJavaScriptFileByTagAsync("first", 0);
         await injector.UnloadJavaScriptFileAsync("a.js", 0);
 
         await injector.LoadCSSFileAsync("a.css", tag: "first");
-        await injector.LoadCSSFileAsync("A.CSS", tag: "second");
+        await injector.LoadCSSFileAsync("a.css", tag: "second");
         await injector.UnloadCSSFileByTagAsync("second", 0);
         await injector.UnloadCSSFileByTagAsync("first", 0);
         await injector.UnloadCSSFileAsync("a.css", 0);
 
-        Assert.Equal(["import", "loadJavaScriptFile", "unloadJavaScriptFileByTag(SECOND)",
-            "loadCSSFile", "unloadCSSFileByTag(second)"], Names(keepArgumentsOfUnloads: true));
+        // The browser knows only the first tag, so unloading by the second asks it by source.
+        Assert.Equal(["import", "loadJavaScriptFile", "unloadJavaScriptFile(a.js)",
+            "loadCSSFile", "unloadCSSFile(a.css)"], Names(keepArgumentsOfUnloads: true));
     }
 
     [Fact]

@@ -45,12 +45,15 @@ public class ExamplePageTests(ExampleFixture example) : IClassFixture<ExampleFix
     {
         IPage page = await OpenAsync();
         await ClickAsync(page, "load-js", Script, "t");
+        // A second tag names the loaded script, and unloading by it removes the script too.
+        await ClickAsync(page, "load-js", Script, "alias");
 
-        Assert.Equal("Done", await ClickAsync(page, "unload-js-tag", Script, "t"));
+        Assert.Equal("Done", await ClickAsync(page, "unload-js-tag", Script, "alias"));
         await Expect(page.Locator($"script[src='{Script}']")).ToHaveCountAsync(0);
 
         // Forgotten, so loading it again injects and runs it again.
         Assert.Equal("True", await ClickAsync(page, "load-js", Script));
+        await Expect(page.Locator($"script[src='{Script}']")).ToHaveCountAsync(1);
         await Expect(page.Locator(".sample-script-mark")).ToHaveCountAsync(2);
     }
 
@@ -80,8 +83,9 @@ public class ExamplePageTests(ExampleFixture example) : IClassFixture<ExampleFix
     {
         IPage page = await OpenAsync();
         await ClickAsync(page, "load-css", Stylesheet, "t");
+        await ClickAsync(page, "load-css", Stylesheet, "alias");
 
-        Assert.Equal("Done", await ClickAsync(page, "unload-css-tag", Stylesheet, "t"));
+        Assert.Equal("Done", await ClickAsync(page, "unload-css-tag", Stylesheet, "alias"));
         await Expect(page.Locator($"link[href='{Stylesheet}']")).ToHaveCountAsync(0);
         await Expect(page.Locator("body")).Not.ToHaveCSSAsync("background-color", Yellow);
     }
