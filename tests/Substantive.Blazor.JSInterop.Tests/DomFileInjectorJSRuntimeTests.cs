@@ -91,7 +91,7 @@ public class DomFileInjectorJSRuntimeTests
         await injector.UnloadCSSFileByTagAsync("first", 0);
         await injector.UnloadCSSFileAsync("a.css", 0);
 
-        // The browser knows only the first tag, so unloading by the second asks it by source.
+        // Unloading by any tag asks the browser to unload its source; the browser knows only the first tag.
         Assert.Equal(["import", "loadJavaScriptFile", "unloadJavaScriptFile(a.js)",
             "loadCSSFile", "unloadCSSFile(a.css)"], Names(keepArgumentsOfUnloads: true));
     }
